@@ -17,6 +17,11 @@ namespace Setup
 		public void AddRegistryEntries()
 		{
 			var appcfgPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fennotra Software", "Applications.cfg");
+			if (!File.Exists(appcfgPath))
+			{
+				return;
+			}
+
 			var installationFolder = File.ReadAllLines(appcfgPath)
 				.Select(line => line.Split(new char[] { '=' }, 2))
 				.Where(keyValue => keyValue.Length > 1 && keyValue[0].Trim() == APPLICAION)

@@ -110,7 +110,7 @@ namespace Setup
 				this.userControl3.Visibility = System.Windows.Visibility.Visible;
 				header.Content = "Installing FennotraDocument";
 				btn.IsEnabled = false;
-				this.userControl3.PerformInstall(this.AppDir);
+				var installed = this.userControl3.PerformInstall(this.AppDir);
 				if (!JNativeAppInstalled)
 				{
 					InstallFennotraNativeApp();
@@ -122,8 +122,8 @@ namespace Setup
 				System.Threading.Thread.Sleep(3000);
 				this.userControl3.Visibility = System.Windows.Visibility.Hidden;
 				this.userControl1.Visibility = System.Windows.Visibility.Visible;
-				header.Content = "Completing the " + APPLICAION + " Wizard";
-				this.userControl1.lblText.Content = "Click Finish to exit the " + APPLICAION + " Wizard.";
+				header.Content = installed ? "Completing the " + APPLICAION + " Wizard" : "Installation failed";
+				this.userControl1.lblText.Content = (installed ? "" : "The installation failed, see the log in " + Path.Combine(this.AppDir, "Logs") + ". ") + "Click Finish to exit the " + APPLICAION + " Wizard.";
 				(this.MainGrid.FindName("btnClose") as Button).Content = "Finish";
 				btn.Visibility = Visibility.Hidden;
                 try

@@ -35,13 +35,14 @@ namespace Setup
 			DoEvents();
 		}
 
-		public void PerformInstall(string installationFolder)
+		public bool PerformInstall(string installationFolder)
 		{
 			DoEvents();
 			uc3PrBar.Value = 0;
 			uc3PrBar.Maximum = 16;
 
 			var tmpFolder = Path.Combine(Path.GetTempPath(), "~JD~Tmp");
+			var installed = false;
 
 			try
 			{
@@ -212,11 +213,12 @@ namespace Setup
 
 				this.GrantDirAccess(installationFolder, System.Security.AccessControl.FileSystemRights.ReadAndExecute);
 				this.GrantDirAccess(Path.GetDirectoryName(_logFile), System.Security.AccessControl.FileSystemRights.FullControl);
-				this.GrantFileAccess(Path.Combine(installationFolder, "FennotraDocument.FennotraApp"), System.Security.AccessControl.FileSystemRights.FullControl);
+				this.GrantFileAccess(Path.Combine(installationFolder, "FennotraDocument.FennotraApp"), System.Security.AccessControl.FileSystemRights.ReadAndExecute);
 				MovePrBar();    // 3
 				JDAddonInstallHelper jdAddonInstallHelper = new JDAddonInstallHelper();
 				jdAddonInstallHelper.AddRegistryEntries();
 				MovePrBar();    // 4
+				installed = true;
 			}
 			catch (Exception ex)
 			{
@@ -245,6 +247,7 @@ namespace Setup
 			MovePrBar(); // 5. Pr
 
 			log($"Steps: {uc3PrBar.Value}");
+			return installed;
 		}
 
 		private double MovePrBar()

@@ -10,9 +10,10 @@ namespace Setup.Tests
 		private const string MENU_KEY = @"*\shell\Fennotra Documents";
 
 		[Theory]
-		[InlineData(true)]
-		[InlineData(false)]
-		public void AddRegistryEntriesAddsTheContextMenuOnlyWhenTheAddInIsInstalled(bool addInInstalled)
+		[InlineData(true, true)]
+		[InlineData(false, true)]
+		[InlineData(true, false)]
+		public void AddRegistryEntriesAddsTheContextMenuOnlyWhenTheAddInIsInstalled(bool addInInstalled, bool appInstalled)
 		{
 			var appcfgFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fennotra Software");
 			var appcfgPath = Path.Combine(appcfgFolder, "Applications.cfg");
@@ -29,14 +30,18 @@ namespace Setup.Tests
 			try
 			{
 				Directory.CreateDirectory(appcfgFolder);
-				File.WriteAllLines(appcfgPath, new[] { "FennotraDocument=" + installationFolder, "JDNativeApplication=x" });
+				File.Delete(appcfgPath);
+				if (appInstalled)
+				{
+					File.WriteAllLines(appcfgPath, new[] { "FennotraDocument=" + installationFolder, "JDNativeApplication=x" });
+				}
 
 				new JDAddonInstallHelper().AddRegistryEntries();
 
 				using (var commandKey = Registry.ClassesRoot.OpenSubKey(MENU_KEY + @"\command"))
 				{
-					Assert.Equal(addInInstalled, commandKey != null);
-					Assert.Equal(addInInstalled ? $"\"{ctxMenuPath}\" \"%1\"" : null, commandKey?.GetValue(""));
+					Assert.Equal(addInInstalled && appInstalled, commandKey != null);
+					Assert.Equal(addInInstalled && appInstalled ? $"\"{ctxMenuPath}\" \"%1\"" : null, commandKey?.GetValue(""));
 				}
 			}
 			finally
