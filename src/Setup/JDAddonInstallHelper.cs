@@ -9,7 +9,7 @@ namespace Setup
 	{
 		#region Fields
 
-		private const string APPLICAION = "FennotraDocument";
+		private const string APPLICATION = "FennotraDocument";
 		private const string MENU_TEXT = "Fennotra Documents";
 
 		#endregion Fields
@@ -24,7 +24,7 @@ namespace Setup
 
 			var installationFolder = File.ReadAllLines(appcfgPath)
 				.Select(line => line.Split(new char[] { '=' }, 2))
-				.Where(keyValue => keyValue.Length > 1 && keyValue[0].Trim() == APPLICAION)
+				.Where(keyValue => keyValue.Length > 1 && keyValue[0].Trim() == APPLICATION)
 				.Select(keyValue => keyValue[1].Trim())
 				.LastOrDefault();
 			if (string.IsNullOrEmpty(installationFolder))

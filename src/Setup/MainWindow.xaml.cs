@@ -17,12 +17,12 @@ namespace Setup
 
 		public bool JNativeAppInstalled = false;
 		private int _ucCounter;
-		private const string APPLICAION = "FennotraDocument";
+		private const string APPLICATION = "FennotraDocument";
 		private const string DISPLAY_NAME = "Fennotra Documents"; 
 		private const string ENV_VAR_KEY = "FennotraWebApi";
 		private const string DEFAULT_HOST_URL = "https://apps.vendor.example";
 		private const string API_VARIABLE = "FennotraWebApi";
-		private const string FENNOTRA_NATIVE_APPLICAION = "JDNativeApplication"; 
+		private const string FENNOTRA_NATIVE_APPLICATION = "JDNativeApplication"; 
 
 		#endregion Fields
 
@@ -44,11 +44,11 @@ namespace Setup
 				foreach (var line in File.ReadAllLines(appDataAppCfg))
 				{
 					var keyValue = line.Split(new char[] { '=' }, 2);
-					if (keyValue.Count() > 1 && keyValue[0].Trim() == APPLICAION)
+					if (keyValue.Count() > 1 && keyValue[0].Trim() == APPLICATION)
 					{
 						AppDir = keyValue[1].Trim();
 					}
-					else if (keyValue.Count() > 1 && keyValue[0].Trim() == FENNOTRA_NATIVE_APPLICAION)
+					else if (keyValue.Count() > 1 && keyValue[0].Trim() == FENNOTRA_NATIVE_APPLICATION)
 					{
 						JNativeAppInstalled = true;
 					}
@@ -122,8 +122,8 @@ namespace Setup
 				System.Threading.Thread.Sleep(3000);
 				this.userControl3.Visibility = System.Windows.Visibility.Hidden;
 				this.userControl1.Visibility = System.Windows.Visibility.Visible;
-				header.Content = installed ? "Completing the " + APPLICAION + " Wizard" : "Installation failed";
-				this.userControl1.lblText.Content = (installed ? "" : "The installation failed, see the log in " + Path.Combine(this.AppDir, "Logs") + ". ") + "Click Finish to exit the " + APPLICAION + " Wizard.";
+				header.Content = installed ? "Completing the " + APPLICATION + " Wizard" : "Installation failed";
+				this.userControl1.lblText.Content = (installed ? "" : "The installation failed, see the log in " + Path.Combine(this.AppDir, "Logs") + ". ") + "Click Finish to exit the " + APPLICATION + " Wizard.";
 				(this.MainGrid.FindName("btnClose") as Button).Content = "Finish";
 				btn.Visibility = Visibility.Hidden;
                 try

@@ -14,7 +14,7 @@ namespace Setup
 	{
 		#region Fields
 
-		private const string JONASAPP = "Fennotra Documents";
+		private const string DISPLAY_NAME = "Fennotra Documents";
 		private string _logFile;
 
 		#endregion Fields
@@ -140,9 +140,9 @@ namespace Setup
 
 				var startMenuFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "Fennotra Software");
 				Directory.CreateDirectory(startMenuFolder);
-				CreateAppShortcut(JONASAPP, startMenuFolder, appPath, installationFolder);
-				CreateAppShortcut(JONASAPP, Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), appPath, installationFolder);
-				CreateAppShortcut(JONASAPP, installationFolder, appPath, installationFolder);
+				CreateAppShortcut(DISPLAY_NAME, startMenuFolder, appPath, installationFolder);
+				CreateAppShortcut(DISPLAY_NAME, Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), appPath, installationFolder);
+				CreateAppShortcut(DISPLAY_NAME, installationFolder, appPath, installationFolder);
 
 				var addinPath = "AddIns";
 				var addin = "Window";
@@ -167,7 +167,7 @@ namespace Setup
 						{
 							try
 							{
-								CreateAppShortcut(JONASAPP, sendToDir, ctxMenuPath, ctxMenuPath);
+								CreateAppShortcut(DISPLAY_NAME, sendToDir, ctxMenuPath, ctxMenuPath);
 								log($"Created shortcuts SendTo - Path : {sendToDir}");
 							}
 							catch (Exception ex)
@@ -325,7 +325,7 @@ namespace Setup
 			IWshRuntimeLibrary.IWshShortcut shll = shell.CreateShortcut(shortcutLocation) as IWshRuntimeLibrary.IWshShortcut;
 			//For more info http://msdn.microsoft.com/en-us/library/xk6kst2k(v=vs.84).aspx
 			shll.IconLocation = targetFileLocation;
-			shll.Description = JONASAPP;
+			shll.Description = DISPLAY_NAME;
 			//The property "TargetPath" is the path of the url, application, file folder or anything you intend to create shortcut.
 			shll.TargetPath = targetFileLocation;
 			//Working Directory
