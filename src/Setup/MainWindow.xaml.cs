@@ -57,10 +57,10 @@ namespace Setup
 
 			if (!string.IsNullOrEmpty(AppDir))
 			{
-				var apuSetupExe = AppDir + "\\Update.exe";
-				if (File.Exists(apuSetupExe))
+				var updateExe = AppDir + "\\Update.exe";
+				if (File.Exists(updateExe))
 				{
-					StartProcess(apuSetupExe, "", AppDir);
+					StartProcess(updateExe, "", AppDir);
 					App.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => { this.Close(); }));
 				}
 			}
@@ -180,8 +180,8 @@ namespace Setup
 				using (WebClient wc = new WebClient())
 				{
 					wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-					string HtmlResult = wc.UploadString(jdGetAppInstaller, post_data);
-					HtmlResult = HtmlResult.Trim('"', ' ');
+					string installerUrl = wc.UploadString(jdGetAppInstaller, post_data);
+					installerUrl = installerUrl.Trim('"', ' ');
 
 					var tmpDir = Path.Combine(Path.GetTempPath(), "~JNA~Tmp");
 					if (Directory.Exists(tmpDir))
@@ -192,7 +192,7 @@ namespace Setup
 					Directory.CreateDirectory(tmpDir);
 					var tmpSetupFile = Path.Combine(tmpDir, "JNASetup.exe");
 					_loggerUtility.Log($"InstallFennotraNativeApp() -> TmpSetupFile = {tmpSetupFile}");
-					wc.DownloadFile(HtmlResult, tmpSetupFile);
+					wc.DownloadFile(installerUrl, tmpSetupFile);
 					StartProcess(tmpSetupFile, "/auto", AppDir);
 					this.JNativeAppInstalled = true;
 				}

@@ -207,9 +207,9 @@ namespace Setup
 					}
 				}
 				appCfg["FennotraDocument"] = installationFolder;
-                var appCfg2 = appCfg.Select(p => p.Key + "=" + p.Value).OrderBy(p=>p).ToList();
+                var appCfgLines = appCfg.Select(p => p.Key + "=" + p.Value).OrderBy(p=>p).ToList();
                 Directory.CreateDirectory(appcfgFolder);
-				File.WriteAllLines(appcfgPath, appCfg2);
+				File.WriteAllLines(appcfgPath, appCfgLines);
 
 				this.GrantDirAccess(installationFolder, System.Security.AccessControl.FileSystemRights.ReadAndExecute);
 				this.GrantDirAccess(Path.GetDirectoryName(_logFile), System.Security.AccessControl.FileSystemRights.FullControl);
@@ -322,22 +322,22 @@ namespace Setup
 
 			// action = shell -> CreateShortcut on path.
 			IWshRuntimeLibrary.WshShell shell = new IWshRuntimeLibrary.WshShell();
-			IWshRuntimeLibrary.IWshShortcut shll = shell.CreateShortcut(shortcutLocation) as IWshRuntimeLibrary.IWshShortcut;
+			IWshRuntimeLibrary.IWshShortcut shortcut = shell.CreateShortcut(shortcutLocation) as IWshRuntimeLibrary.IWshShortcut;
 			//For more info http://msdn.microsoft.com/en-us/library/xk6kst2k(v=vs.84).aspx
-			shll.IconLocation = targetFileLocation;
-			shll.Description = DISPLAY_NAME;
+			shortcut.IconLocation = targetFileLocation;
+			shortcut.Description = DISPLAY_NAME;
 			//The property "TargetPath" is the path of the url, application, file folder or anything you intend to create shortcut.
-			shll.TargetPath = targetFileLocation;
+			shortcut.TargetPath = targetFileLocation;
 			//Working Directory
-			shll.WorkingDirectory = installDir;
+			shortcut.WorkingDirectory = installDir;
 			//windows style.
 			//1 represents Normal.
 			//3 represents maximized.
 			//7 represents minimized.
-			shll.WindowStyle = 3;
+			shortcut.WindowStyle = 3;
 
 			//Save the changes done to the IWshRuntimeLibrary.WshShortcut object.
-			shll.Save();
+			shortcut.Save();
 		}
 
 		private void GrantDirAccess(string fullPath, System.Security.AccessControl.FileSystemRights fsr)
@@ -360,15 +360,15 @@ namespace Setup
 
 		private void GrantFileAccess(string fullPath, System.Security.AccessControl.FileSystemRights fsr)
 		{
-			FileInfo dInfo = new FileInfo(fullPath);
-			this.GrantFileInfoAccess(dInfo, fsr);
+			FileInfo fInfo = new FileInfo(fullPath);
+			this.GrantFileInfoAccess(fInfo, fsr);
 		}
 
-		private void GrantFileInfoAccess(FileInfo dInfo, System.Security.AccessControl.FileSystemRights fsr)
+		private void GrantFileInfoAccess(FileInfo fInfo, System.Security.AccessControl.FileSystemRights fsr)
 		{
-			var dSecurity = dInfo.GetAccessControl();
-			dSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null), fsr, System.Security.AccessControl.AccessControlType.Allow));
-			dInfo.SetAccessControl(dSecurity);
+			var fSecurity = fInfo.GetAccessControl();
+			fSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null), fsr, System.Security.AccessControl.AccessControlType.Allow));
+			fInfo.SetAccessControl(fSecurity);
 		}
 
 		private void DeleteDirectory(string dir)
