@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Setup.Properties;
-using System.Text;
 using System.Net;
 
 namespace Setup
@@ -19,7 +18,6 @@ namespace Setup
 		private int _ucCounter;
 		private const string APPLICATION = "FennotraDocument";
 		private const string DISPLAY_NAME = "Fennotra Documents"; 
-		private const string ENV_VAR_KEY = "FennotraWebApi";
 		private const string DEFAULT_HOST_URL = "https://apps.vendor.example";
 		private const string API_VARIABLE = "FennotraWebApi";
 		private const string FENNOTRA_NATIVE_APPLICATION = "JDNativeApplication"; 
@@ -68,8 +66,6 @@ namespace Setup
 
 		private void StartProcess(string cmd, string args, string workingDir)
 		{
-			StringBuilder sbOutput = new StringBuilder();
-
 			Process p = new Process()
 			{
 				StartInfo = new ProcessStartInfo()
@@ -169,9 +165,9 @@ namespace Setup
 			var fennotraRepo = Environment.GetEnvironmentVariable("FennotraRepo");
 			try
 			{
-				var fennotraWebApiInDomain = Environment.GetEnvironmentVariable("FennotraWebApi");
+				var fennotraWebApiInDomain = Environment.GetEnvironmentVariable(API_VARIABLE);
 				var jdGetAppInstaller = string.IsNullOrEmpty(fennotraWebApiInDomain) ?
-					Settings.Default.WEB_API + "/GetAppInstaller": $"{fennotraWebApiInDomain}" + "/GetAppInstaller";
+					Settings.Default.WEB_API + "/GetAppInstaller": fennotraWebApiInDomain + "/GetAppInstaller";
 
 				var post_data = $"{{\"RequestingAppCode\":\"JD\",\"ApplicationName\":\"JNA\",\"Mode\":\"{fennotraRepo}\",\"Token\":\"{"YOUR_API_TOKEN"}\"}}";
 				_loggerUtility.Log($"InstallFennotraNativeApp() -> FennotraRepo = {fennotraRepo}");
