@@ -54,7 +54,7 @@ namespace Setup
 					}
 					catch (Exception)
 					{
-						// Cannot delete footmp folder
+						// Cannot delete tmp folder
 					}
 				}
 
@@ -83,8 +83,7 @@ namespace Setup
 				log("Extracting Packages from  'Packages.7zip' - done.");
 				MovePrBar(); // 4. PrBar
 
-				// apps - appSrc - ..
-				foreach (var appSrc in Directory.GetFiles(tmpFolder, "*.7z"))  //apps
+				foreach (var appSrc in Directory.GetFiles(tmpFolder, "*.7z"))
 				{
 					log($"Extracting files from '{appSrc}'");
 					this.RunCmd(_7zPath, $"x \"{appSrc}\"", tmpFolder);
@@ -240,7 +239,7 @@ namespace Setup
 				}
 				catch (Exception)
 				{
-					// Cannot delete footmp folder
+					// Cannot delete tmp folder
 				}
 			}
 
@@ -319,8 +318,6 @@ namespace Setup
 			}
 
 			//Create a new instance of IWshRuntimeLibrary.WshShell
-
-			// action = shell -> CreateShortcut on path.
 			IWshRuntimeLibrary.WshShell shell = new IWshRuntimeLibrary.WshShell();
 			IWshRuntimeLibrary.IWshShortcut shortcut = shell.CreateShortcut(shortcutLocation) as IWshRuntimeLibrary.IWshShortcut;
 			//For more info http://msdn.microsoft.com/en-us/library/xk6kst2k(v=vs.84).aspx
